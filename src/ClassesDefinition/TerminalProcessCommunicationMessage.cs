@@ -19,7 +19,7 @@ namespace ClassesDefinition
         /// Code page 1255 is used both to encode the length digits and the body, so both sides must
         /// use it.
         /// </summary>
-        public static Encoding MessageEncoding = Encoding.GetEncoding(1255);
+        public static Encoding MessageEncoding = CodePagesEncodingProvider.Instance.GetEncoding(1255);
 
         public enum MessageType
         {
