@@ -211,8 +211,6 @@ namespace ClassesDefinition
             catch
             {
                 Close();
-                // The rethrow is unhandled on a background thread and ends the process.
-                throw;
             }
         }
 
