@@ -77,6 +77,27 @@ namespace TerminalProcessCommunication.Tests
             }
         }
 
+        /// <summary>
+        /// Reads count bytes from a raw socket, or fewer when it closes or nothing comes in time.
+        /// </summary>
+        public static byte[] Read(TcpClient raw, int count, int timeoutMiliSeconds = 10000)
+        {
+            byte[] returnValue = new byte[count];
+            int read = 0;
+            raw.ReceiveTimeout = timeoutMiliSeconds;
+            while (read < count)
+            {
+                int recieveCount = raw.GetStream().Read(returnValue, read, count - read);
+                if (recieveCount == 0)
+                {
+                    break;
+                }
+                read += recieveCount;
+            }
+            Array.Resize(ref returnValue, read);
+            return returnValue;
+        }
+
         public void Dispose()
         {
             m_Listener.Stop();
