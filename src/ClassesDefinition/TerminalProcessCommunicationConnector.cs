@@ -329,6 +329,7 @@ namespace ClassesDefinition
                         // example j = 3, size = 2, and it needs data.Length > 5.
                         if (data.Length <= j + size)
                         {
+                            lastCheckedIndex = i; // Keep the unfinished frame from its Start byte
                             break; // we're done, we don't have a full message yet
                         }
 
