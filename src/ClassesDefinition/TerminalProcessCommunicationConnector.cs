@@ -39,6 +39,7 @@ namespace ClassesDefinition
             m_TcpStream = m_Connector.GetStream();
             // The queue must exist before the receive thread starts, as it may enqueue right away.
             m_RecievedBuffers = new Queue<List<byte>>();
+            m_QueueLock = new ReaderWriterLockSlim();
             m_CallBack = messageCallBack;
             m_NewConnectionCallBack = newConnectionCallBack;
             m_ControlCallBack = controlCallBack;
@@ -51,10 +52,7 @@ namespace ClassesDefinition
             recieveThread.Name = "RecieveThread";
             recieveThread.Start();
 
-            // The working buffer and lock are created after the receive thread starts, so
-            // PutRecivedBuffer can in rare cases run while m_QueueLock is still null.
             m_WorkingBuffer = new List<byte>();
-            m_QueueLock = new ReaderWriterLockSlim();
             Thread proccessThread = new Thread(new ThreadStart(ProccessRecivedBuffers));
             proccessThread.IsBackground = true;
             proccessThread.Name = "ProccessRecivedBuffersThread";
@@ -81,16 +79,12 @@ namespace ClassesDefinition
                 bool correctName = true;
                 if (!string.IsNullOrEmpty(name))
                 {
-                    // A non-empty name that is not this connector's Name closes the connection
-                    // instead of just skipping the send.
+                    // A non-empty name that is not this connector's Name skips the send.
                     correctName = Name == name;
                 }
 
                 if (correctName)
                 {
-                    // True means only that a send was tried; a failure still returns true after
-                    // closing and reporting the error.
-                    returnValue = true;
                     try
                     {
                         TerminalProcessCommunicationMessage.TcpMessage m = new TerminalProcessCommunicationMessage.TcpMessage(message, type);
@@ -101,6 +95,7 @@ namespace ClassesDefinition
                             try
                             {
                                 m_Connector.Client.Send(data, data.Length, SocketFlags.None);
+                                returnValue = true;
                             }
                             catch
                             {
@@ -129,10 +124,6 @@ namespace ClassesDefinition
                             m_ErrorCallBack(Name, ex.Message);
                         }
                     }
-                }
-                else
-                {
-                    Close();
                 }
             }
             return returnValue;
@@ -242,9 +233,8 @@ namespace ClassesDefinition
 
         private void ProccessRecivedBuffers()
         {
-            // Stops once Close clears IsAlive; bytes still queued are then dropped without being
-            // parsed.
-            while (IsAlive)
+            // Runs until Close clears IsAlive and the bytes still queued are parsed.
+            while (IsAlive || GetQueueLength() > 0)
             {
                 if (GetQueueLength() > 0)
                 {

@@ -22,5 +22,16 @@ namespace TerminalProcessCommunication.Tests
                 }
             }
         }
+
+        [Fact]
+        public void AMessageSentJustBeforeTheTerminalClosesArrives()
+        {
+            using (Link link = new Link())
+            {
+                link.Terminal.Send("last");
+                link.Terminal.Close();
+                Assert.Equal("last", Recorder.Next(link.ClientSide.Messages));
+            }
+        }
     }
 }

@@ -50,7 +50,7 @@ namespace TerminalProcessCommunication.Tests
         }
 
         [Fact]
-        public void SendWithAnotherNameSendsNothingAndCloses()
+        public void SendWithAnotherNameIsSkipped()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -61,9 +61,10 @@ namespace TerminalProcessCommunication.Tests
                 Assert.True(terminal.Send("to you", terminal.Name));
                 Assert.Equal(frame, Link.Read(peer, frame.Length));
 
-                Assert.False(terminal.Send("lost", "another connector"));
-                Assert.False(terminal.IsAlive);
-                Assert.Empty(Link.Read(peer, 1));
+                Assert.False(terminal.Send("skipped", "another connector"));
+                Assert.True(terminal.IsAlive);
+                Assert.True(terminal.Send("to you"));
+                Assert.Equal(frame, Link.Read(peer, frame.Length));
             }
             listener.Stop();
         }
@@ -83,6 +84,7 @@ namespace TerminalProcessCommunication.Tests
             Assert.Contains("SocketException", Recorder.Next(recorder.Errors));
             Assert.Null(Recorder.Next(recorder.ErrorNames));
             client.Send("dropped");
+            client.Close();
             Assert.Empty(recorder.NewConnections);
         }
     }

@@ -43,6 +43,12 @@ namespace Biz.Common.TerminalProcessCommunicationClient
         {
             // Reset first so a failed reconnect stops Send from writing to an old connector.
             m_IsConnected = false;
+            if (m_Connector != null)
+            {
+                // A reconnect closes the earlier connection before replacing it.
+                m_Connector.Close();
+                m_Connector = null;
+            }
             TcpClient connection = null;
             try
             {
@@ -71,8 +77,7 @@ namespace Biz.Common.TerminalProcessCommunicationClient
                     m_ErrorCallBack(Name, ex.ToString());
                 }
 
-                // After a failed reconnect this can be the connector from an earlier Connect,
-                // since m_Connector is not cleared.
+                m_IsConnected = false;
                 if (m_Connector != null)
                 {
                     m_Connector.Close();
@@ -96,7 +101,10 @@ namespace Biz.Common.TerminalProcessCommunicationClient
 
         public void Close()
         {
-            m_Connector.Close();
+            if (m_Connector != null)
+            {
+                m_Connector.Close();
+            }
         }
     }
 }
