@@ -32,11 +32,11 @@ namespace ClassesDefinition
         {
             IsAlive = true;
             Name = Guid.NewGuid().ToString();
-            m_Connector = connector;
+            m_TcpClient = connector;
             // The receive loop relies on blocking reads after Poll reports data.
-            m_Connector.Client.Blocking = true;
-            m_Connector.SendBufferSize = 100000;
-            m_TcpStream = m_Connector.GetStream();
+            m_TcpClient.Client.Blocking = true;
+            m_TcpClient.SendBufferSize = 100000;
+            m_TcpStream = m_TcpClient.GetStream();
             // The queue must exist before the receive thread starts, as it may enqueue right away.
             m_RecievedBuffers = new Queue<List<byte>>();
             m_QueueLock = new ReaderWriterLockSlim();
@@ -94,7 +94,7 @@ namespace ClassesDefinition
                         {
                             try
                             {
-                                m_Connector.Client.Send(data, data.Length, SocketFlags.None);
+                                m_TcpClient.Client.Send(data, data.Length, SocketFlags.None);
                                 returnValue = true;
                             }
                             catch
@@ -142,17 +142,17 @@ namespace ClassesDefinition
                 {
                     // Has no effect on the Poll below; it only limits later blocking reads to 10
                     // ms.
-                    m_Connector.ReceiveTimeout = 10;
+                    m_TcpClient.ReceiveTimeout = 10;
 
                     // Poll waits up to the keep-alive timeout, so an idle connection is checked
                     // about once every 30 s.
-                    if (m_Connector.Connected && m_Connector.Client.Poll(KEEP_ALIVE_TIMEOUT_IN_MILISECONDS, SelectMode.SelectRead))
+                    if (m_TcpClient.Connected && m_TcpClient.Client.Poll(KEEP_ALIVE_TIMEOUT_IN_MILISECONDS, SelectMode.SelectRead))
                     {
                         // Readable with nothing available means the peer closed the connection, so
                         // the connector closes.
-                        if (m_Connector.Available > 0)
+                        if (m_TcpClient.Available > 0)
                         {
-                            m_TcpStream = m_Connector.GetStream();
+                            m_TcpStream = m_TcpClient.GetStream();
                             // Read returns 0 or more, never a negative count, so the
                             // negative-count branches never run and the loop ends only through
                             // break or an exception.
@@ -379,7 +379,7 @@ namespace ClassesDefinition
             try
             {
                 m_TcpStream.Close();
-                m_Connector.Close();
+                m_TcpClient.Close();
             }
             catch (Exception ex)
             {
@@ -527,7 +527,7 @@ namespace ClassesDefinition
         private const int LOCK_RETRIES = 100; // Times to retry to aqcuire the lock
 
         private NetworkStream m_TcpStream;
-        private TcpClient m_Connector;
+        private TcpClient m_TcpClient;
         private NewConnectedCallBack m_NewConnectionCallBack;
         private MessageRecievedCallBack m_CallBack;
         private ControlCallBack m_ControlCallBack;
