@@ -307,10 +307,10 @@ namespace ClassesDefinition
                     byte messageType = data[i + 1];
                     int size = 0;
 
-                    int senderLengthCountingIndex = i + 2;
+                    int lengthStartIndex = i + 2;
                     // The length text starts after the type byte. If it does not parse, size stays
                     // 0 and only the header is skipped.
-                    int.TryParse(TerminalProcessCommunicationMessage.MessageEncoding.GetString(data, senderLengthCountingIndex, j - senderLengthCountingIndex), out size);
+                    int.TryParse(TerminalProcessCommunicationMessage.MessageEncoding.GetString(data, lengthStartIndex, j - lengthStartIndex), out size);
                     lastCheckedIndex = j;
 
                     if (size > 0)
