@@ -27,7 +27,7 @@ namespace Biz.Common.TerminalProcessCommunicationClient
             TerminalProcessCommunicationConnector.NewConnectedCallBack newConnectionCallBack,
             TerminalProcessCommunicationConnector.ControlCallBack controlCallBack,
             TerminalProcessCommunicationConnector.ErrorCallBack errorCallBack, bool keepAlive = false,
-            string address = "127.0.0.1")
+            string address = TerminalProcessCommunicationConnector.HOST_ADDRESS)
         {
             m_MessageCallback = messageCallback;
             m_NewConnectedCallBack = newConnectionCallBack;
