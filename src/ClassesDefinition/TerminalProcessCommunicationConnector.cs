@@ -87,8 +87,7 @@ namespace ClassesDefinition
                 {
                     try
                     {
-                        TerminalProcessCommunicationMessage.TcpMessage m = new TerminalProcessCommunicationMessage.TcpMessage(message, type);
-                        byte[] data = m.ToByteArray();
+                        byte[] data = new TerminalProcessCommunicationMessage.TcpMessage(message, type).ToByteArray();
 
                         if (m_TcpStream.CanWrite)
                         {
